@@ -39,7 +39,7 @@ namespace BrimeNex
                 StartPosition = FormStartPosition.CenterScreen
             })
             {
-                var status = new Label { Dock = DockStyle.Top, Height = 40, Text = "正在检查浏览内核……" };
+                var status = new Label { Dock = DockStyle.Top, Height = 40 };
                 var progress = new ProgressBar { Dock = DockStyle.Top, Visible = false };
                 form.Controls.Add(progress);
                 form.Controls.Add(status);
