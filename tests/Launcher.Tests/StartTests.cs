@@ -36,14 +36,12 @@ namespace BrimeNex.Tests
             return path;
         }
 
-        string Log
+        string LogFile
         {
-            get
-            {
-                return File.ReadAllText(Path.Combine(
-                    home, "com.brimedex.zxmchatgptlauncher", "logs", "webview2.log"));
-            }
+            get { return Path.Combine(home, "com.brimedex.zxmchatgptlauncher", "logs", "webview2.log"); }
         }
+
+        string Log { get { return File.ReadAllText(LogFile); } }
 
         string Bundled(string file)
         {
@@ -92,8 +90,7 @@ namespace BrimeNex.Tests
         public void VerificationChildPassesOnTheBundledEngine()
         {
             Config("fixed", 131);
-            Assert.Equal(0, Run("--verify-webview2 --runtime-mode fixed --runtime-log \""
-                + Path.Combine(home, "com.brimedex.zxmchatgptlauncher", "logs", "webview2.log") + "\""));
+            Assert.Equal(0, Run("--verify-webview2 --runtime-mode fixed --runtime-log \"" + LogFile + "\""));
             Assert.Contains("Bundled browser navigation and JavaScript passed. Mode=fixed", Log);
         }
 
