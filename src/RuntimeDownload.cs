@@ -94,11 +94,16 @@ namespace BrimeNex
                             }
                         }
                     }
+                    // Cancelling aborts the request, which surfaces as a web or IO error; it is
+                    // reported as the cancellation it is.
+                    catch (Exception error) when (token.IsCancellationRequested)
+                    {
+                        throw new OperationCanceledException(error.Message, error, token);
+                    }
                     finally { watchdog.Dispose(); }
                 }
             }
-            // Cancellation during the copy may surface as an aborted request; this turns it into a
-            // cancellation before hashing starts.
+            // A cancellation that comes after the copy still stops before hashing starts.
             token.ThrowIfCancellationRequested();
             // Only a file of the right size and hash is renamed to the destination; a mismatch
             // deletes it so no bad bytes are resumed.

@@ -75,7 +75,8 @@ namespace BrimeNex.Tests
 
         /// <summary>
         /// Serves the file on 127.0.0.1 with Range support, one connection a request. A fault makes
-        /// the server ignore Range, send a wrong Content-Range, or close the stream halfway.
+        /// the server ignore Range, send a wrong Content-Range, close the stream halfway, or stall
+        /// there.
         /// </summary>
         sealed class Server : IDisposable
         {
@@ -102,12 +103,14 @@ namespace BrimeNex.Tests
                             var head = from == 0 ? "HTTP/1.1 200 OK\r\n" : "HTTP/1.1 206 Partial Content\r\n"
                                 + "Content-Range: bytes " + from + "-" + (file.Length - 1) + "/"
                                 + (fault == "wrong-range" ? file.Length + 1 : file.Length) + "\r\n";
-                            var body = file.Skip(from).Take(fault == "short" ? (file.Length - from) / 2 : file.Length).ToArray();
+                            var half = fault == "short" || fault == "stall";
+                            var body = file.Skip(from).Take(half ? (file.Length - from) / 2 : file.Length).ToArray();
                             // A short stream has no Content-Length: the body ends where the connection closes.
-                            head += (fault == "short" ? "" : "Content-Length: " + body.Length + "\r\n")
+                            head += (half ? "" : "Content-Length: " + body.Length + "\r\n")
                                 + "Connection: close\r\n\r\n";
                             var bytes = Encoding.ASCII.GetBytes(head).Concat(body).ToArray();
                             await stream.WriteAsync(bytes, 0, bytes.Length);
+                            if (fault == "stall") { await Task.Delay(10000); }
                         }
                     }
                 });
@@ -176,6 +179,14 @@ namespace BrimeNex.Tests
                 Assert.Equal(file, File.ReadAllBytes(Destination));
                 Assert.False(File.Exists(Destination + ".part"));
                 Assert.Equal(file.Length, progress.Last);
+            }
+            // Closing the window mid-download reports a cancellation, not a failure.
+            using (var server = new Server("stall"))
+            using (var cancel = new CancellationTokenSource(1000))
+            {
+                File.Delete(Destination);
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => RuntimeDownload.Fetch(
+                    server.Package(), Destination, new Reports(), cancel.Token));
             }
         }
 
