@@ -81,7 +81,7 @@ namespace BrimeNex
         {
             // Restricting the search to the Stable channel keeps Beta, Dev and Canary installs
             // from being chosen in system mode.
-            return new CoreWebView2EnvironmentOptions(null, null, null, false, null)
+            return new CoreWebView2EnvironmentOptions
             {
                 ReleaseChannels = CoreWebView2ReleaseChannels.Stable
             };

@@ -23,10 +23,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments, string language,
-            string targetCompatibleBrowserVersion, bool allowSingleSignOnUsingOSPrimaryAccount,
-            object customSchemeRegistrations) { }
-
         public CoreWebView2ReleaseChannels ReleaseChannels { get; set; }
     }
 
