@@ -257,7 +257,6 @@ namespace BrimeNex
                 "IXNELIX-WebView2-Check-" + Guid.NewGuid().ToString("N"));
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            EventHandler elapsedHandler = null;
             using (var form = new Form
             {
                 ShowInTaskbar = false,
@@ -266,23 +265,21 @@ namespace BrimeNex
                 Height = 300
             })
             {
-                elapsedHandler = delegate
-                {
-                    Log("Timed out creating or navigating bundled WebView2.");
-                    result = 12;
-                    form.Close();
-                };
                 using (var view = new Microsoft.Web.WebView2.WinForms.WebView2
                 {
                     Dock = DockStyle.Fill
                 })
                 {
-                    EventHandler shownHandler = null;
                     using (var timeout = new Timer { Interval = 45000 })
                     {
                         form.Controls.Add(view);
-                        timeout.Tick += elapsedHandler;
-                        form.Shown += shownHandler = async delegate
+                        timeout.Tick += delegate
+                        {
+                            Log("Timed out creating or navigating bundled WebView2.");
+                            result = 12;
+                            form.Close();
+                        };
+                        form.Shown += async delegate
                         {
                             // The timer starts only once the form is shown, so all 45 seconds
                             // cover engine creation and navigation.
