@@ -48,8 +48,7 @@ namespace BrimeNex
                     var watchdog = new Timer(_ => request.Abort(), null, 30000, Timeout.Infinite);
                     try
                     {
-                        var response = (HttpWebResponse)await request.GetResponseAsync();
-                        using (response)
+                        using (var response = (HttpWebResponse)await request.GetResponseAsync())
                         {
                             if (!string.IsNullOrEmpty(response.ContentEncoding)
                                 && response.ContentEncoding != "identity")
